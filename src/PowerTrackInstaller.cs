@@ -79,7 +79,7 @@ namespace Telrino.PowerTrack
 
 			// The command is removed here, before base.Uninstall runs the standard uninstall
 			// steps.
-			DTE oDte = new DTEClass();			
+			DTE oDte = (DTE)new DTEClass();			
 			Command com = oDte.Commands.Item("PowerTrack.Connect.PowerTrack",-1);
 			if(com != null)
 				com.Delete();

@@ -94,7 +94,7 @@ namespace PowerTrack.Tests
     public void UsersSeeTheirPrivateFiltersAndPublicOnes()
     {
       TestDb.Prepare();
-      Sql(TestDb.ConString, "INSERT INTO \"Filters\" (\"UserId\", \"Name\", \"FilterType\", \"Private\", \"FilterString\") VALUES "
+      Sql(TestDb.ConString, "DELETE FROM \"Filters\"; INSERT INTO \"Filters\" (\"UserId\", \"Name\", \"FilterType\", \"Private\", \"FilterString\") VALUES "
         + "(9001, 'mine', 0, 1, '[PercentComplete] < 50'), (9002, 'theirs', 0, 1, '[Name] LIKE ''a%'''), (9002, 'shared', 1, 0, 'broken ((')");
       DataTable filters = new Filters().GetByUserId(9001).Tables[0];
       Assert.Single(filters.Select("Name = 'mine' AND Private = 1"));
