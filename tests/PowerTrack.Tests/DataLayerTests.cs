@@ -9,20 +9,11 @@ namespace PowerTrack.Tests
 {
   public class DataLayerTests
   {
-    private static void Sql(string conString, string sql)
-    {
-      using (NpgsqlConnection connection = new NpgsqlConnection(conString))
-      {
-        connection.Open();
-        new NpgsqlCommand(sql, connection).ExecuteNonQuery();
-      }
-    }
-
     [Fact]
     public void EmptyDatabaseIsUpgradedOnceWithOneAdministrator()
     {
       string name = "powertrack_empty_" + Guid.NewGuid().ToString("N");
-      Sql(TestDb.ConString, "CREATE DATABASE " + name);
+      TestDb.Sql("CREATE DATABASE " + name);
       try
       {
         OnTimeDatabase database = new OnTimeDatabase(new NpgsqlConnectionStringBuilder(TestDb.ConString) { Database = name, Pooling = false }.ToString());
@@ -38,7 +29,7 @@ namespace PowerTrack.Tests
       }
       finally
       {
-        Sql(TestDb.ConString, "DROP DATABASE " + name);
+        TestDb.Sql("DROP DATABASE " + name);
         TestDb.Prepare();
       }
     }
@@ -94,7 +85,7 @@ namespace PowerTrack.Tests
     public void UsersSeeTheirPrivateFiltersAndPublicOnes()
     {
       TestDb.Prepare();
-      Sql(TestDb.ConString, "DELETE FROM \"Filters\"; INSERT INTO \"Filters\" (\"UserId\", \"Name\", \"FilterType\", \"Private\", \"FilterString\") VALUES "
+      TestDb.Sql("DELETE FROM \"Filters\"; INSERT INTO \"Filters\" (\"UserId\", \"Name\", \"FilterType\", \"Private\", \"FilterString\") VALUES "
         + "(9001, 'mine', 0, 1, '[PercentComplete] < 50'), (9002, 'theirs', 0, 1, '[Name] LIKE ''a%'''), (9002, 'shared', 1, 0, 'broken ((')");
       DataTable filters = new Filters().GetByUserId(9001).Tables[0];
       Assert.Single(filters.Select("Name = 'mine' AND Private = 1"));
