@@ -24,6 +24,21 @@ namespace TD.SandBar
       Renderer = renderer;
     }
 
+    // Mono's ToolStrip loses a hosted box that was laid out of sight before the bar got its width;
+    // a box shown on the bar is put back into it.
+    protected override void OnLayout(LayoutEventArgs e)
+    {
+      base.OnLayout(e);
+      foreach (ToolStripItem item in Items)
+      {
+        ToolStripControlHost host = item as ToolStripControlHost;
+        if (host != null && host.Placement == ToolStripItemPlacement.Main && host.Control.Parent != this)
+        {
+          Controls.Add(host.Control);
+        }
+      }
+    }
+
     internal void OnButtonClick(ToolbarItemBase item)
     {
       if (ButtonClick != null)
