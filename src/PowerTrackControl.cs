@@ -2041,7 +2041,7 @@ namespace Telrino.PowerTrack
         {
           // When the selected project has no matching rows, "= -1" is appended so nothing is shown
           // rather than everything.
-          filter.Append(" and (");
+          filter.Append(andLiteral + "(");
           filter.Append(projectColumnName);
           filter.Append(" = -1)");
         }
