@@ -29,7 +29,20 @@ namespace TD.SandBar
     public string ToolTipText { get { return Item.ToolTipText; } set { Item.ToolTipText = value; } }
     public int ImageIndex { get { return Item.ImageIndex; } set { Item.ImageIndex = value; } }
     public bool Enabled { get { return Item.Enabled; } set { Item.Enabled = value; } }
-    public bool Visible { get { return Item.Available; } set { Item.Available = value; } }
+    public bool Visible
+    {
+      get { return Item.Available; }
+      set
+      {
+        Item.Available = value;
+        // Mono leaves a hidden item's hosted box on show.
+        ToolStripControlHost host = Item as ToolStripControlHost;
+        if (host != null)
+        {
+          host.Control.Visible = value;
+        }
+      }
+    }
 
     public bool BeginGroup
     {
