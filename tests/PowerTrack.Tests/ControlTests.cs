@@ -222,6 +222,32 @@ namespace PowerTrack.Tests
       }
     }
 
+    [Fact]
+    public void DatabaseUsersAndAboutButtonsOpenTheirDialogs()
+    {
+      using (ControlHarness h = Start(f =>
+      {
+        DatabaseConnectionForm connection = f as DatabaseConnectionForm;
+        if (connection != null)
+        {
+          connection.Ok();
+        }
+        else
+        {
+          f.DialogResult = f is ManageUsersForm || f is Telrino.PowerTrack.About ? DialogResult.OK : DialogResult.No;
+        }
+      }))
+      {
+        h.Click("manageDbButtonItem");
+        Assert.Equal("PowerTrack Database Setup", h.Seen[1]);
+        Assert.Contains("expires", h.Seen[2]);
+        Assert.Equal("Crash,Slow,Export", h.Names());
+        h.Click("usersButtonItem");
+        h.Click("aboutButtonItem");
+        Assert.Equal(new[] { "Users", "About PowerTrack" }, h.Seen.Skip(3));
+      }
+    }
+
     [Theory]
     [InlineData("expired", "Product activation")]
     [InlineData("unreachable", "PowerTrack Database Setup")]
