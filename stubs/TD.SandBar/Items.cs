@@ -127,8 +127,6 @@ namespace TD.SandBar
     public ComboBoxItem() : base(new ToolStripComboBox())
     {
       Padding = new Margins(Item);
-      // The toolbar slot follows the box's width, however that is set.
-      ComboBox.SizeChanged += delegate { Item.Width = ComboBox.Width; };
     }
 
     public ComboBox ComboBox { get { return ((ToolStripComboBox)Item).ComboBox; } }
