@@ -87,6 +87,7 @@ namespace Telrino.PowerTrack
     private Thread _loadThread = null;
     private Thread _fillThread = null;
     private Thread _itemThread = null;
+    private object _itemThreadLock = new object();
     private DataSet _projects = null;
     private DataSet _filters = null;
     private DataSet _workflow = null;
@@ -118,6 +119,7 @@ namespace Telrino.PowerTrack
     public delegate void AddItemToListViewInvoker(DataRow dr, bool IsSelected, string[] columns, string threadName);
     public delegate void PrepareGridColumnsInvoker();
     public delegate void RefreshToolbarInvoker();
+    public delegate void RefreshSplitterInvoker();
     #endregion
 
     #endregion
@@ -1079,9 +1081,8 @@ namespace Telrino.PowerTrack
       {
         _fillThread.Abort();
         // Abort only raises ThreadAbortException in the target thread. This loop sleeps in 50 ms
-        // steps until that thread has left the running states, and only then starts the
-        // replacement.
-        while (_fillThread.ThreadState == ThreadState.Running || _fillThread.ThreadState == ThreadState.Background)
+        // steps until that thread has ended, and only then starts the replacement.
+        while (_fillThread.IsAlive)
         {
           System.Threading.Thread.Sleep(50);
         }
@@ -1116,7 +1117,7 @@ namespace Telrino.PowerTrack
       // toolbar refresh below can therefore run before the rows appear.
       FillItems();
 
-      RefreshSplitter();
+      base.Invoke(new RefreshSplitterInvoker(this.RefreshSplitter));
       base.Invoke(new RefreshToolbarInvoker(this.RefreshToolbar));
     }
 
@@ -1421,25 +1422,30 @@ namespace Telrino.PowerTrack
 
     private void FillItems()
     {
-      if (_itemThread != null)
+      // The fill thread and the UI thread both call this; the lock lets one replace the item thread
+      // at a time.
+      lock (_itemThreadLock)
       {
-        try
+        if (_itemThread != null)
         {
-          _itemThread.Abort();
-          // The same wait as in RefreshControls. A ThreadStateException from aborting here ends
-          // the call, so no new item thread is started and the old reference is kept.
-          while (_itemThread.ThreadState == ThreadState.Running || _itemThread.ThreadState == ThreadState.Background)
+          try
           {
-            System.Threading.Thread.Sleep(50);
+            _itemThread.Abort();
+            // The same wait as in RefreshControls. A ThreadStateException from aborting here ends
+            // the call, so no new item thread is started and the old reference is kept.
+            while (_itemThread.IsAlive)
+            {
+              System.Threading.Thread.Sleep(50);
+            }
           }
+          catch (ThreadStateException) { return; }
+          _itemThread = null;
         }
-        catch (ThreadStateException) { return; }
-        _itemThread = null;
+        _itemThread = new Thread(new ThreadStart(FillItemsThreaded));
+        _itemThread.Name = Guid.NewGuid().ToString();
+        _itemThread.IsBackground = true;
+        _itemThread.Start();
       }
-      _itemThread = new Thread(new ThreadStart(FillItemsThreaded));
-      _itemThread.Name = Guid.NewGuid().ToString();
-      _itemThread.IsBackground = true;
-      _itemThread.Start();
     }
 
     private void FillItemsThreaded()
@@ -1914,10 +1920,13 @@ namespace Telrino.PowerTrack
         string searchField = _currentUser.Settings.AddInSettings.SearchField;
         int fieldIndexFrom;
         int fieldIndexTo;
+        // The saved field, not the combo: this runs on the item thread while the fill thread may be
+        // refilling the combo.
+        int fieldIndex = Array.FindIndex(_searchStrings, field => field[1] == searchField);
 
         // Index 0 of the search field combo is "[ALL]". It expands to every field from index 1 to
         // the last, joined by OR.
-        if (searchFieldComboBoxItem.ComboBox.SelectedIndex == 0)
+        if (fieldIndex == 0)
         {
           //Search All Columns
           fieldIndexFrom = 1;
@@ -1926,7 +1935,7 @@ namespace Telrino.PowerTrack
         else
         {
           //Search only selected column
-          fieldIndexFrom = fieldIndexTo = searchFieldComboBoxItem.ComboBox.SelectedIndex;
+          fieldIndexFrom = fieldIndexTo = fieldIndex;
         }
 
 
@@ -2532,7 +2541,7 @@ namespace Telrino.PowerTrack
       {
         if ((ItemType)_selectedItem["ItemType"] == ItemType.Defect)
         {
-          if (_currentUser.Permissions.HasProjectFeatureAccess(_currentUser.Settings.AddInSettings.SelectedProjectId, SecuredProjectFeatures.DeleteDefects))
+          if (_currentUser.Permissions.HasProjectFeatureAccess((int)_selectedItem["ProjectId"], SecuredProjectFeatures.DeleteDefects))
           {
             if (MessageBox.Show(string.Format(_rm.GetString("confirmDeleteMessage"), _selectedItem["ItemId"].ToString()), _rm.GetString("confirmDelete"), MessageBoxButtons.YesNo) == DialogResult.Yes)
             {
@@ -2549,7 +2558,7 @@ namespace Telrino.PowerTrack
         }
         else
         {
-          if (_currentUser.Permissions.HasProjectFeatureAccess(_currentUser.Settings.AddInSettings.SelectedProjectId, SecuredProjectFeatures.DeleteFeatures))
+          if (_currentUser.Permissions.HasProjectFeatureAccess((int)_selectedItem["ProjectId"], SecuredProjectFeatures.DeleteFeatures))
           {
             if (MessageBox.Show(string.Format(_rm.GetString("confirmDeleteMessage"), _selectedItem["ItemId"].ToString()), _rm.GetString("confirmDelete"), MessageBoxButtons.YesNo) == DialogResult.Yes)
             {

@@ -80,9 +80,14 @@ namespace Telrino.PowerTrack
 			// The command is removed here, before base.Uninstall runs the standard uninstall
 			// steps.
 			DTE oDte = (DTE)new DTEClass();			
-			Command com = oDte.Commands.Item("PowerTrack.Connect.PowerTrack",-1);
+			// Item throws ArgumentException for a command that is not there (never added or already
+			// removed); that leaves com null and nothing to delete.
+			Command com = null;
+			try{ com = oDte.Commands.Item("PowerTrack.Connect.PowerTrack",-1); }
+			catch(System.ArgumentException){}
 			if(com != null)
 				com.Delete();
+			oDte.Quit();
 
 			base.Uninstall(savedState);
 		}

@@ -82,6 +82,11 @@ namespace PowerTrack.Tests
         Assert.Equal("Crash", h.Names());
         search(2, "'s 50%");
         Assert.Equal("", h.Names());
+        // An item thread builds its filter while the fill thread is refilling the field combo.
+        field.Items.Clear();
+        string filter = (string)typeof(Telrino.PowerTrack.PowerTrackControl).GetMethod("BuildDefectsFilterString", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(h.Control, null);
+        Assert.Empty(h.Get<System.Data.DataSet>("_defects").Tables[0].Select(filter));
+        h.Click("refreshButtonItem");
         search(1, "1");
         Assert.Equal("Crash,Export", h.Names());
         search(1, "x");
@@ -185,6 +190,25 @@ namespace PowerTrack.Tests
 
         h.Click("manageProjectsButtonItem");
         Assert.False(h.Get<GroupBox>("projectsGroupBox").Visible);
+
+        // The fill thread shows the panel through the UI thread.
+        h.User.Settings.AddInSettings.ShowManageProjects = true;
+        Exception error = null;
+        System.Threading.Thread fill = new System.Threading.Thread(() =>
+        {
+          try { typeof(Telrino.PowerTrack.PowerTrackControl).GetMethod("RefreshControlsThreaded", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(h.Control, null); }
+          catch (Exception e) { error = e.InnerException; }
+        });
+        Control.CheckForIllegalCrossThreadCalls = true;
+        try
+        {
+          fill.Start();
+          while (fill.IsAlive) { Application.DoEvents(); }
+        }
+        finally { Control.CheckForIllegalCrossThreadCalls = false; }
+        h.Settle();
+        Assert.Null(error);
+        Assert.True(h.Get<GroupBox>("projectsGroupBox").Visible);
       }
     }
 
