@@ -12,7 +12,6 @@ using Telrino.OnTime.Settings;
 using Telrino.OnTimeWinControls;
 using Telrino.OnTimeConfiguration;
 using System.Threading;
-using Telrino.PowerTrack;
 using System.Data;
 using System.Resources;
 using System.Text;
@@ -479,9 +478,9 @@ namespace Telrino.PowerTrack
       searchFieldComboBoxItem.ComboBox.SelectedIndexChanged += new EventHandler(searchFieldComboBox_SelectedIndexChanged);
 
       // Resize controls
-      searchFieldComboBoxItem.ComboBox.Width = (int)(((double).75) * searchFieldComboBoxItem.ComboBox.Width);
-      searchComboBoxItem.ComboBox.Width = (int)(((double).8) * searchComboBoxItem.ComboBox.Width);
-      projectsComboBoxItem.ComboBox.Width = (int)(((double)1.25) * projectsComboBoxItem.ComboBox.Width);
+      searchFieldComboBoxItem.ComboBox.Width = (int)(.75 * searchFieldComboBoxItem.ComboBox.Width);
+      searchComboBoxItem.ComboBox.Width = (int)(.8 * searchComboBoxItem.ComboBox.Width);
+      projectsComboBoxItem.ComboBox.Width = (int)(1.25 * projectsComboBoxItem.ComboBox.Width);
 
       // Find Settings file
       _settingsPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\OnTime.config";
