@@ -24,7 +24,7 @@ namespace Telrino.PowerTrack
       string threadName = Thread.CurrentThread.Name;
       foreach (DataRow dr in rows)
       {
-        bool isSelected = (int)dr["ItemId"] == _selectedItemId && (ItemTypes)(int)dr["ItemType"] == _selectedItemType;
+        bool isSelected = (int)dr["ItemId"] == _selectedItemId && (ItemTypes)dr["ItemType"] == _selectedItemType;
         base.Invoke(new AddItemToListViewInvoker(AddItemToListView), dr, isSelected, new string[_gridSettings.ColumnSettings.Count], threadName);
       }
     }
